@@ -141,7 +141,7 @@ namespace Brabenor.Episerver.Integration.ContentProviders
 
             if (contentLink == EntryPoint)
             {
-                brabenorChildren = brabenorRepository.GetLibraryTree(parentId: null, depth: 1);
+                brabenorChildren = brabenorRepository.GetLibraryTree(parentFolderId: null, layer: 1);
             }
             else
             {
@@ -153,7 +153,7 @@ namespace Brabenor.Episerver.Integration.ContentProviders
 
                     if (brabenorIdentifier.Scheme == BrabenorScheme.folder.ToString())
                     {
-                        brabenorChildren = brabenorRepository.GetLibraryTree(parentId: brabenorIdentifier.Id, depth: 1);
+                        brabenorChildren = brabenorRepository.GetLibraryTree(parentFolderId: brabenorIdentifier.Id, layer: 1);
                     }
                     else if (brabenorIdentifier.Scheme == BrabenorScheme.album.ToString())
                     {

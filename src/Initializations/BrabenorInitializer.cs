@@ -27,9 +27,7 @@ using System.Web.Routing;
 using EPiServer.Web.Routing;
 using EPiServer.Cms.Shell.UI.Rest.Models;
 using EPiServer.Cms.Shell.UI.Rest.ContentQuery;
-using Brabenor.Episerver.Integration.NamedContentQuery;
 using EPiServer.Data.Providers;
-using Brabenor.Episerver.Integration.ContentQuery;
 using EPiServer.Cms.Shell.UI.Rest.ContentQuery.Models;
 using EPiServer.Web.Hosting;
 
