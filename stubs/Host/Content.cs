@@ -288,11 +288,11 @@ namespace EPiServer.Core
             lock (_lock) return _byLink.TryGetValue(contentLink.ToReferenceWithoutVersion().ToString(), out var m) ? m : null;
         }
 
-        public MappedIdentity Get(Uri externalIdentifier, bool createMissingMapping)
+        public MappedIdentity Get(Uri externalIdentifier, bool create)
         {
             lock (_lock)
             {
-                if (_byUri.TryGetValue(externalIdentifier, out var found) || !createMissingMapping) return found;
+                if (_byUri.TryGetValue(externalIdentifier, out var found) || !create) return found;
                 var mapped = new MappedIdentity
                 {
                     ExternalIdentifier = externalIdentifier,

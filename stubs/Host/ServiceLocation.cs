@@ -179,7 +179,7 @@ namespace EPiServer.Framework.Initialization
         private static readonly object Lock = new object();
         private static InitializationEngine _started;
 
-        public IServiceLocator Locate { get; private set; }
+        public ServiceLocationHelper Locate { get; private set; }
         public static IList<Type> Types { get; private set; }
 
         public static InitializationEngine Start()
@@ -208,7 +208,7 @@ namespace EPiServer.Framework.Initialization
         private void Run()
         {
             var container = new ServiceContainer();
-            Locate = container;
+            Locate = new ServiceLocationHelper(container);
             Types = Assemblies().SelectMany(a => { try { return a.GetTypes(); } catch (ReflectionTypeLoadException e) { return e.Types.Where(t => t != null).ToArray(); } })
                 .Where(t => t.IsClass && !t.IsAbstract).ToList();
             HostServices.Register(container);
