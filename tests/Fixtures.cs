@@ -104,8 +104,8 @@ namespace Brabenor.Tests
         /// <summary>The value of a hidden or text input.</summary>
         public string Field(string name)
         {
-            var match = Regex.Match(Body, "name=\"" + name + "\"[^>]*?(value=\"([^\"]*)\")?\\s*/>");
-            return WebUtility.HtmlDecode(match.Groups[2].Value);
+            var tag = Regex.Match(Body, "<input[^>]*name=\"" + name + "\"[^>]*>").Value;
+            return WebUtility.HtmlDecode(Regex.Match(tag, "value=\"([^\"]*)\"").Groups[1].Value);
         }
     }
 
