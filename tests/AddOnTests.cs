@@ -86,6 +86,16 @@ namespace Brabenor.Tests
             Assert.NotEqual(expired, renewed.AccessToken);
             Assert.NotEqual(settings.RefreshToken, renewed.RefreshToken);
             Assert.True((DateTime.Now - renewed.TokenCreated).TotalSeconds < 60);
+
+            renewed.TokenCreated = DateTime.Now.AddSeconds(-renewed.ExpiresIn);
+            ServiceLocator.Current.GetInstance<BrabenorSettingsRepository>().SaveSettings(renewed);
+            Assert.False(new UnsavableSettings().ValidateAccessToken());
+        }
+
+        /// <summary>A store that fails every save, as on a database error.</summary>
+        private class UnsavableSettings : BrabenorSettingsRepository
+        {
+            public override bool SaveSettings(BrabenorSettings settings) { return false; }
         }
 
         [Fact]
@@ -98,6 +108,7 @@ namespace Brabenor.Tests
             Assert.Equal(new[] { "Campaigns 2026", "Summer Shoot" }, _loader.GetChildren<IContent>(marketing.ContentLink).Select(c => c.Name));
             var album = Child(marketing.ContentLink, "Summer Shoot");
             Assert.IsType<BrabenorAlbum>(album);
+            Assert.Equal(marketing.ContentLink, album.ParentLink);
             Assert.Equal(new[] { "Beach.jpg", "Teaser.mp4" }, _loader.GetChildren<IContent>(album.ContentLink).Select(c => c.Name));
 
             var beach = _loader.Get<BrabenorImage>(Child(album.ContentLink, "Beach.jpg").ContentLink);
@@ -150,6 +161,13 @@ namespace Brabenor.Tests
                 var notFound = Assert.Throws<HttpException>(() => new BrabenorAssetHandler(new RoutedContent { Content = content }, deny, repository, blobs).ProcessRequest(Context()));
                 Assert.Equal(404, notFound.GetHttpCode());
             }
+
+            var settings = _library.SignIn();
+            var beach = Child(Child(Child(EntryPoint, "Marketing").ContentLink, "Summer Shoot").ContentLink, "Beach.jpg");
+            settings.AccessToken = "";
+            ServiceLocator.Current.GetInstance<BrabenorSettingsRepository>().SaveSettings(settings);
+            var signedOut = Assert.Throws<HttpException>(() => new BrabenorAssetHandler(new RoutedContent { Content = beach }, deny, repository, blobs).ProcessRequest(Context()));
+            Assert.Equal(404, signedOut.GetHttpCode());
 
             var unreadable = new BrabenorImage { Name = "Hidden.jpg" };
             new BrabenorAssetHandler(new RoutedContent { Content = unreadable }, deny, repository, blobs).ProcessRequest(Context());

@@ -47,7 +47,7 @@ namespace Brabenor.Tests
             var code = Http.Send(Server.BaseUrl + "api/oauth2/authorize?app_id=example-app&redirect_uri=http://localhost/back").Location.Split('=').Last();
             var token = JObject.Parse(Http.Send(Server.BaseUrl + "api/oauth2/token", new NameValueCollection
             {
-                { "app_id", "example-app" }, { "app_secret", "example-secret" }, { "grant_type", "authorization_code" }, { "code", code }
+                { "app_id", "example-app" }, { "app_secret", "example-secret" }, { "grant_type", "authorization_code" }, { "code", code }, { "redirect_uri", "http://localhost/back" }
             }).Body);
             var repository = ServiceLocator.Current.GetInstance<BrabenorSettingsRepository>();
             var settings = repository.CurrentSettings;

@@ -65,6 +65,9 @@ namespace Brabenor.Tests
             var editorPage = SignInAs("editor").Request(_site.BaseUrl + Settings);
             Assert.Equal(200, editorPage.Status);
             Assert.DoesNotContain("txtAppId", editorPage.Body);
+            var forged = Http.Send(_library.Server.BaseUrl + "api/oauth2/authorize?app_id=example-app&state=forged&redirect_uri=" + System.Uri.EscapeDataString(_site.BaseUrl + Settings)).Location;
+            Assert.Equal(200, SignInAs("editor").Request(forged).Status);
+            Assert.Equal(200, admin.Request(forged).Status);
 
             page = PostBack(admin, _site.BaseUrl + Settings, page, "ButtonClear");
             Assert.Contains("Configuration cleared.", page.Body);

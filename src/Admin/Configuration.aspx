@@ -15,7 +15,7 @@
         </div>
         <fieldset id="fieldsetAuthenticate" runat="server">
             <legend>Sign in</legend>
-            <a id="authorize" href="<%= CurrentSettings.OAuth2Url %>api/oauth2/authorize?app_id=<%= HttpUtility.UrlEncode(CurrentSettings.AppId) %>&amp;response_type=code&amp;redirect_uri=<%= HttpUtility.UrlEncode(GetRedirectUri()) %>">Sign in to the library</a>
+            <a id="authorize" href="<%= CurrentSettings.OAuth2Url %>api/oauth2/authorize?app_id=<%= HttpUtility.UrlEncode(CurrentSettings.AppId) %>&amp;response_type=code&amp;redirect_uri=<%= HttpUtility.UrlEncode(GetRedirectUri()) %>&amp;state=<%= AuthorizeState %>">Sign in to the library</a>
         </fieldset>
         <fieldset>
             <legend>Settings</legend>

@@ -41,15 +41,19 @@ namespace Brabenor.Episerver.Integration.Admin
         {
             ValidateAccess();
 
-            if (!IsPostBack && String.IsNullOrEmpty(Request.QueryString["code"]))
+            // Only an admin returning with the state that this session sent exchanges the code.
+            var exchangeCode = !String.IsNullOrEmpty(Request.QueryString["code"]) && PrincipalInfo.HasAdminAccess
+                && Session[StateKey] != null && Request.QueryString["state"] == (string)Session[StateKey];
+
+            if (!IsPostBack && !exchangeCode)
             {
                 LoadSettings();
             }
             
-            if (!String.IsNullOrEmpty(Request.QueryString["code"]))
+            if (exchangeCode)
             {
+                Session.Remove(StateKey);
                 LoadSettings();
-                var client = new WebClient();
                 var requestParameters = new NameValueCollection()
                 {
                     {"app_id", CurrentSettings.AppId},
@@ -59,7 +63,11 @@ namespace Brabenor.Episerver.Integration.Admin
                     {"code", Request.QueryString["code"]}
                 };
 
-                var result = JsonHelper.Decode(Encoding.UTF8.GetString(client.UploadValues(CurrentSettings.OAuth2Url + "api/oauth2/token", requestParameters)));
+                object result;
+                using (var client = new WebClient())
+                {
+                    result = JsonHelper.Decode(Encoding.UTF8.GetString(client.UploadValues(CurrentSettings.OAuth2Url + "api/oauth2/token", requestParameters)));
+                }
                 SaveSettings(result);
                 Response.Redirect(Paths.ToResource(typeof(BrabenorSettings), "Admin/Configuration.aspx"));
             }
@@ -113,7 +121,17 @@ namespace Brabenor.Episerver.Integration.Admin
 
         protected string GetRedirectUri()
         {
-            return System.Web.HttpContext.Current.Request.Url.ToString();
+            return System.Web.HttpContext.Current.Request.Url.GetLeftPart(UriPartial.Path);
+        }
+
+        private const string StateKey = "BrabenorOAuth2State";
+
+        protected string AuthorizeState
+        {
+            get
+            {
+                return (string)(Session[StateKey] ?? (Session[StateKey] = Guid.NewGuid().ToString("N")));
+            }
         }
 
 

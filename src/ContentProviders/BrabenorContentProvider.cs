@@ -184,10 +184,10 @@ namespace Brabenor.Episerver.Integration.ContentProviders
                         ModelType = GetModelType(scheme)
                     });
 
-                    // The child is also built and cached now, with the entry point as its parent.
-                    // The remote data already fetched for the listing is reused instead of fetched
-                    // again on load.
-                    CreateBrabenorContent(EntryPoint, childObject);
+                    // The child is also built and cached now, with the listed folder or album as its
+                    // parent. The remote data already fetched for the listing is reused instead of
+                    // fetched again on load.
+                    CreateBrabenorContent(contentLink, childObject);
                 }
             }
 

@@ -87,7 +87,7 @@ namespace Brabenor.Episerver.Integration.Helpers
                 var jsonArray = memberValue as DynamicJsonArray;
                 if (jsonArray != null)
                 {
-                    memberValue = jsonArray;
+                    memberValue = (object[])jsonArray;
                 }
                 // The indexer overwrites rather than adds, so a repeated name does not throw.
                 result[memberName] = memberValue;

@@ -83,6 +83,10 @@ namespace Brabenor.Episerver.Integration.Providers
             // The whole file is held in memory as a byte array before any of it is written to the
             // response.
             var downloadResult = this._brabenorRepository.DownloadContent(brabenorAsset.Url.Download);
+            if (downloadResult == null)
+            {
+                throw new HttpException((int)HttpStatusCode.NotFound, "Not Found.");
+            }
 
             // The attachment disposition together with the octet-stream type makes browsers save
             // the file rather than display it.

@@ -104,12 +104,14 @@ namespace Brabenor.Episerver.Integration.Repositories
                 return null;
             }
 
-            var webClient = new WebClient()
+            using (var webClient = new WebClient()
             {
                 Encoding = System.Text.Encoding.UTF8,
                 Headers = { { "Authorization", $"Bearer {Settings.CurrentSettings.AccessToken}" } }
-            };
-            return JsonHelper.Decode(webClient.DownloadString(url));
+            })
+            {
+                return JsonHelper.Decode(webClient.DownloadString(url));
+            }
         }
 
         public byte[] DownloadContent(string url)
@@ -119,17 +121,19 @@ namespace Brabenor.Episerver.Integration.Repositories
                 return null;
             }
 
-            var webClient = new WebClient()
+            using (var webClient = new WebClient()
             {
                 Encoding = System.Text.Encoding.UTF8
-            };
-            // The bearer token is attached only when the URL's scheme and server match the API or
-            // portal base, so downloads from other hosts go out without it.
-            if (IsLibraryUrl(url))
+            })
             {
-                webClient.Headers.Add("Authorization", $"Bearer {Settings.CurrentSettings.AccessToken}");
+                // The bearer token is attached only when the URL's scheme and server match the API or
+                // portal base, so downloads from other hosts go out without it.
+                if (IsLibraryUrl(url))
+                {
+                    webClient.Headers.Add("Authorization", $"Bearer {Settings.CurrentSettings.AccessToken}");
+                }
+                return webClient.DownloadData(url);
             }
-            return webClient.DownloadData(url);
         }
 
         private bool IsLibraryUrl(string url)

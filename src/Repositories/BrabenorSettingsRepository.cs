@@ -76,19 +76,21 @@ namespace Brabenor.Episerver.Integration.Repositories
             // because the comparison is greater-or-equal.
             if (System.DateTime.Now.Subtract(this.CurrentSettings.TokenCreated).TotalSeconds >= this.CurrentSettings.ExpiresIn)
             {
-                System.Net.WebClient client = new System.Net.WebClient();
-
-                // The token path is appended directly to OAuth2Url, so the stored URL must end
-                // with a slash.
-                var response = client.UploadValues(
-                    this.CurrentSettings.OAuth2Url + "api/oauth2/token",
-                    new System.Collections.Specialized.NameValueCollection
-                    {
-                        {"app_id", this.CurrentSettings.AppId},
-                        {"app_secret", this.CurrentSettings.AppSecret},
-                        {"grant_type", "refresh_token"},
-                        {"refresh_token", this.CurrentSettings.RefreshToken}
-                    });
+                byte[] response;
+                using (System.Net.WebClient client = new System.Net.WebClient())
+                {
+                    // The token path is appended directly to OAuth2Url, so the stored URL must end
+                    // with a slash.
+                    response = client.UploadValues(
+                        this.CurrentSettings.OAuth2Url + "api/oauth2/token",
+                        new System.Collections.Specialized.NameValueCollection
+                        {
+                            {"app_id", this.CurrentSettings.AppId},
+                            {"app_secret", this.CurrentSettings.AppSecret},
+                            {"grant_type", "refresh_token"},
+                            {"refresh_token", this.CurrentSettings.RefreshToken}
+                        });
+                }
 
                 dynamic json = JsonHelper.Decode(System.Text.Encoding.UTF8.GetString(response));
 
@@ -103,11 +105,11 @@ namespace Brabenor.Episerver.Integration.Repositories
                 // measures against.
                 settings.TokenCreated = System.DateTime.Now;
 
-                this.SaveSettings(settings);
+                // A renewal that cannot be saved makes the check fail.
+                return this.SaveSettings(settings);
             }
 
-            // The result is true whenever an access token is present, whether or not a renewal
-            // happened.
+            // Without a renewal, the result is true whenever an access token is present.
             return true;
         }
     }

@@ -161,8 +161,9 @@ namespace Library
             var redirect = query["redirect_uri"];
             if (App(query["app_id"]) == null || string.IsNullOrEmpty(redirect)) return 400;
             var code = Guid.NewGuid().ToString("N");
-            _codes[code] = query["app_id"];
-            return Redirect(response, redirect + (redirect.Contains("?") ? "&" : "?") + "code=" + code);
+            _codes[code] = query["app_id"] + " " + redirect;
+            var state = query["state"] == null ? "" : "&state=" + Uri.EscapeDataString(query["state"]);
+            return Redirect(response, redirect + (redirect.Contains("?") ? "&" : "?") + "code=" + code + state);
         }
 
         private int Token(NameValueCollection form, out object body)
@@ -171,7 +172,7 @@ namespace Library
             var app = App(form["app_id"]);
             if (app == null || app.Value<string>("appSecret") != form["app_secret"]) return 400;
             var grant = form["grant_type"];
-            if (grant == "authorization_code" && !(form["code"] != null && _codes.TryRemove(form["code"], out var codeApp) && codeApp == form["app_id"])) return 400;
+            if (grant == "authorization_code" && !(form["code"] != null && _codes.TryRemove(form["code"], out var codeApp) && codeApp == form["app_id"] + " " + form["redirect_uri"])) return 400;
             if (grant == "refresh_token" && !(form["refresh_token"] != null && _refreshTokens.TryRemove(form["refresh_token"], out var refreshApp) && refreshApp == form["app_id"])) return 400;
             if (grant != "authorization_code" && grant != "refresh_token") return 400;
 
