@@ -150,7 +150,7 @@ namespace Brabenor.Tests
         [Fact]
         public void Handler_Answers404WithoutContentOrDownload_AndDeniesWithoutReadAccess()
         {
-            _library.SignIn();
+            var settings = _library.SignIn();
             var brochure = Child(Child(Child(EntryPoint, "Products").ContentLink, "Launch Event").ContentLink, "Brochure.pdf");
             var deny = new DenyRecorder();
             var repository = ServiceLocator.Current.GetInstance<BrabenorRepository>();
@@ -162,7 +162,6 @@ namespace Brabenor.Tests
                 Assert.Equal(404, notFound.GetHttpCode());
             }
 
-            var settings = _library.SignIn();
             var beach = Child(Child(Child(EntryPoint, "Marketing").ContentLink, "Summer Shoot").ContentLink, "Beach.jpg");
             settings.AccessToken = "";
             ServiceLocator.Current.GetInstance<BrabenorSettingsRepository>().SaveSettings(settings);

@@ -44,10 +44,11 @@ namespace Brabenor.Tests
         /// <summary>Points the add-on's settings at the library and signs in as the example app.</summary>
         public BrabenorSettings SignIn()
         {
-            var code = Http.Send(Server.BaseUrl + "api/oauth2/authorize?app_id=example-app&redirect_uri=http://localhost/back").Location.Split('=').Last();
+            var redirect = "http://localhost/back";
+            var code = Http.Send(Server.BaseUrl + "api/oauth2/authorize?app_id=example-app&redirect_uri=" + redirect).Location.Split('=').Last();
             var token = JObject.Parse(Http.Send(Server.BaseUrl + "api/oauth2/token", new NameValueCollection
             {
-                { "app_id", "example-app" }, { "app_secret", "example-secret" }, { "grant_type", "authorization_code" }, { "code", code }, { "redirect_uri", "http://localhost/back" }
+                { "app_id", "example-app" }, { "app_secret", "example-secret" }, { "grant_type", "authorization_code" }, { "code", code }, { "redirect_uri", redirect }
             }).Body);
             var repository = ServiceLocator.Current.GetInstance<BrabenorSettingsRepository>();
             var settings = repository.CurrentSettings;

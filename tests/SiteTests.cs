@@ -62,11 +62,12 @@ namespace Brabenor.Tests
             page = PostBack(admin, _site.BaseUrl + Settings, page, "btnRefresh");
             Assert.Contains("Cache cleared successfully.", page.Body);
 
-            var editorPage = SignInAs("editor").Request(_site.BaseUrl + Settings);
+            var editor = SignInAs("editor");
+            var editorPage = editor.Request(_site.BaseUrl + Settings);
             Assert.Equal(200, editorPage.Status);
             Assert.DoesNotContain("txtAppId", editorPage.Body);
             var forged = Http.Send(_library.Server.BaseUrl + "api/oauth2/authorize?app_id=example-app&state=forged&redirect_uri=" + System.Uri.EscapeDataString(_site.BaseUrl + Settings)).Location;
-            Assert.Equal(200, SignInAs("editor").Request(forged).Status);
+            Assert.Equal(200, editor.Request(forged).Status);
             Assert.Equal(200, admin.Request(forged).Status);
 
             page = PostBack(admin, _site.BaseUrl + Settings, page, "ButtonClear");
