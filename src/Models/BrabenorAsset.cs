@@ -1,98 +1,56 @@
 /*
- * Defines the content types for remote assets. Presentation, Image, Document, Audio and Video
- * subclass BrabenorAsset and add no members, so they differ only by type. BrabenorUrl is a block
- * that holds the URL strings for an asset's renditions and links. Every type here is hidden from
- * edit mode and grouped under "brabenor".
+ * Defines the media content type for a library asset. It cannot be created from edit mode. It
+ * carries the library's id, scheme, tags, keywords, link set and a text-area description.
+ * Thumbnail has no storage of its own: reading or writing it goes straight to the BinaryData blob,
+ * and an image descriptor width of 48 is attached.
  */
-using EPiServer.Core;
-using EPiServer.DataAbstraction;
 using EPiServer.DataAnnotations;
-using EPiServer.Framework;
-using EPiServer.Framework.Blobs;
-using EPiServer.Framework.DataAnnotations;
-using EPiServer.Framework.Web;
+using System.Collections.Generic;
 using System.ComponentModel.DataAnnotations;
 
 namespace Brabenor.Episerver.Integration.Models
 {
-    /// <summary>
-    /// The GUID is the content type's identity in the CMS, so changing it makes the CMS treat this
-    /// as a different type.
-    /// </summary>
     [ContentType(
-        GUID = "F7C9EB9E-E9CC-41A2-B0A5-A1930EF5ED6C",
-        AvailableInEditMode = false,
-        GroupName = "brabenor",
-        DisplayName = "Presentation")]
-    public class BrabenorPresentation : BrabenorAsset { }
-
-    [ContentType(
-        GUID = "C7C85E2E-0AEB-4172-97F1-9C42E5A696FA",
-        AvailableInEditMode = false,
-        GroupName = "brabenor",
-        DisplayName = "Image")]
-    public class BrabenorImage : BrabenorAsset { }
-
-    [ContentType(
-        GUID = "10B50D6F-93C6-49C8-878B-5BAEC1263D3E",
-        AvailableInEditMode = false,
-        GroupName = "brabenor",
-        DisplayName = "Document")]
-    public class BrabenorDocument : BrabenorAsset { }
-
-    /// <summary>
-    /// The download handler reads Download from this block and answers 404 when it is empty.
-    /// </summary>
-    [ContentType(
-        GUID = "D1391C4D-545C-4443-9153-A60B7E8A4FE1",
-        AvailableInEditMode = false,
-        GroupName = "brabenor",
-        DisplayName = "Url")]
-    public class BrabenorUrl : BlockData
+      GUID = "199b527b-3f8e-48e5-bf9c-4069a95e18c2",
+      AvailableInEditMode = false,
+      GroupName = "brabenor",
+      DisplayName = "Asset")]
+    public class BrabenorAsset : EPiServer.Core.MediaData
     {
-
         /// <summary>
-        /// The textarea hint gives each URL a multi-line editor, which suits long URL strings.
+        /// The Display orders from 0 to 40 set the order of these properties on the editor's form;
+        /// gaps between the values leave room to insert new ones.
         /// </summary>
-        [UIHint("textarea")]
-        public virtual string Thumbnail { get; set; }
+        [Display(Order = 0)]
+        public virtual string BrabenorId { get; set; }
 
-        [UIHint("textarea")]
-        public virtual string Preview { get; set; }
+        [Display(Order = 5)]
+        public virtual string Scheme { get; set; }
 
-        [UIHint("textarea")]
-        public virtual string Detail { get; set; }
+        [Display(Order = 10)]
+        public virtual IList<string> Tag { get; set; }
 
-        [UIHint("textarea")]
-        public virtual string Download { get; set; }
+        [Display(Order = 20)]
+        public virtual IList<string> Keyword { get; set; }
 
-        [UIHint("textarea")]
-        public virtual string Metadata { get; set; }
+        [Display(Order = 30)]
+        public virtual BrabenorUrl Url { get; set; }
 
-        [UIHint("textarea")]
-        public virtual string HighJPG { get; set; }
+        [Display(Order = 40)]
+        [UIHint(EPiServer.Core.UIHint.Textarea)]
+        public virtual string Description { get; set; }
 
-        [UIHint("textarea")]
-        public virtual string PNG { get; set; }
-
-        [UIHint("textarea")]
-        public virtual string LowJPG { get; set; }
-
-        [UIHint("textarea")]
-        public virtual string Play { get; set; }
+        [ImageDescriptor(Width = 48)]
+        public override EPiServer.Framework.Blobs.Blob Thumbnail
+        {
+            get
+            {
+                return BinaryData;
+            }
+            set
+            {
+                BinaryData = value;
+            }
+        }
     }
-
-    [ContentType(
-        GUID = "64D0795D-3D9A-4AA4-AC95-66CA7283A273",
-        AvailableInEditMode = false,
-        GroupName = "brabenor",
-        DisplayName = "Audio")]
-    public class BrabenorAudio : BrabenorAsset { }
-
-    [ContentType(
-        GUID = "C53D9B57-ED23-4112-870D-01D50AD94815",
-        AvailableInEditMode = false,
-        GroupName = "brabenor",
-        DisplayName = "Video")]
-    public class BrabenorVideo : BrabenorAsset { }
 }
