@@ -40,34 +40,34 @@ namespace Brabenor.Episerver.Integration.Initializations
     {
         public void Initialize(InitializationEngine context)
         {
-            var contentLoader = context.Locate.ContentRepository();           
+            var contentRepository = context.Locate.ContentRepository();           
             // Lookup and creation use the same generated segment, so a later start finds the
             // folder that an earlier start saved instead of adding a second one.
-            var segementName = ServiceLocator.Current.GetInstance<IUrlSegmentGenerator>().Create("Brabenor Library");
+            var segmentName = ServiceLocator.Current.GetInstance<IUrlSegmentGenerator>().Create("Brabenor Library");
 
 
-            var brabenorEntryPoint = contentLoader.GetBySegment(ContentReference.RootPage, segementName, LanguageSelector.AutoDetect(true));
+            var brabenorEntryPoint = contentRepository.GetBySegment(ContentReference.RootPage, segmentName, LanguageSelector.AutoDetect(true));
             // Only on first start: a BrabenorFolder is created under the root, named, given that
             // segment and published.
             if (brabenorEntryPoint == null)
             {                
-                brabenorEntryPoint = contentLoader.GetDefault<BrabenorFolder>(ContentReference.RootPage);
+                brabenorEntryPoint = contentRepository.GetDefault<BrabenorFolder>(ContentReference.RootPage);
                 brabenorEntryPoint.Name = "Brabenor Library";
-                ((brabenorEntryPoint as IRoutable)).RouteSegment = segementName;
+                ((brabenorEntryPoint as IRoutable)).RouteSegment = segmentName;
                 // AccessLevel.NoAccess means the save requires no access rights, since there is no
                 // signed-in user during initialization.
-                contentLoader.Save(brabenorEntryPoint, EPiServer.DataAccess.SaveAction.Publish, AccessLevel.NoAccess);
+                contentRepository.Save(brabenorEntryPoint, EPiServer.DataAccess.SaveAction.Publish, AccessLevel.NoAccess);
             }
 
             var providerManager = context.Locate.Advanced.GetInstance<IContentProviderManager>();
 
             // The provider gets the root folder's reference as its "entryPoint" setting.
-            var nvc = new NameValueCollection { { "entryPoint", brabenorEntryPoint.ContentLink.ToString() } };
+            var providerSettings = new NameValueCollection { { "entryPoint", brabenorEntryPoint.ContentLink.ToString() } };
 
             var brabenorProvider = context.Locate.Advanced.GetInstance<BrabenorContentProvider>();
             // Initialize has to run before AddProvider so the provider is added with its name
             // "brabenor" and its settings already set.
-            brabenorProvider.Initialize("brabenor", nvc);
+            brabenorProvider.Initialize("brabenor", providerSettings);
 
             providerManager.ProviderMap.AddProvider(brabenorProvider);
 

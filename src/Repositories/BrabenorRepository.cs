@@ -184,9 +184,9 @@ namespace Brabenor.Episerver.Integration.Repositories
             request.AllowAutoRedirect = false;
 
             HttpWebResponse response = (HttpWebResponse)request.GetResponse();
-            var downloadttpUrl = response.Headers["Location"];
+            var downloadUrl = response.Headers["Location"];
             response.Close();
-            return downloadttpUrl;
+            return downloadUrl;
         }
         public string GetBrabenorAdvancePublicUrl(string contentId, string resize, string crop, string preset) {
             // Null arguments become empty query values. The URL always contains "api_binary", so

@@ -42,7 +42,7 @@ namespace Brabenor.Episerver.Integration.SearchProviders
             LanguageResolver _languageResolver,
             UrlResolver _urlResolver,
             TemplateResolver _templateResolver,
-            UIDescriptorRegistry _uIDescriptorRegistry,
+            UIDescriptorRegistry _uiDescriptorRegistry,
             BrabenorRepository _brabenorRepository,
             IContentProviderManager _contentProviderManager,
             IdentityMappingService _identityMappingService)
@@ -55,7 +55,7 @@ namespace Brabenor.Episerver.Integration.SearchProviders
                 _languageResolver,
                 _urlResolver,
                 _templateResolver,
-                _uIDescriptorRegistry
+                _uiDescriptorRegistry
             )
         {
             this.brabenorRepository = _brabenorRepository;
