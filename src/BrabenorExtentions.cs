@@ -18,13 +18,12 @@ namespace Brabenor.Episerver.Integration
         {
             var brabenorIdentity = mappedIdentity.ExternalIdentifier.ToString().Split(new[]{'/'}, System.StringSplitOptions.RemoveEmptyEntries);
 
-            var indentifier = new BrabenorIdentifier
+            return new BrabenorIdentifier
             {
                 Scheme = brabenorIdentity[2],
                 Id = brabenorIdentity[3],
                 Name = brabenorIdentity.Length >= 5 ? brabenorIdentity[4] : null
             };
-            return indentifier;
         }
 
         public static BrabenorAsset ToBrabenorData(this ContentReference contentReference)

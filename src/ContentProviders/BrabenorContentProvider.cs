@@ -94,11 +94,10 @@ namespace Brabenor.Episerver.Integration.ContentProviders
                 // the identifier alone, so no remote request is made.
                 if (!string.IsNullOrEmpty(brabenorIdentifier.Name))
                 {
-                    dynamic newBrabenorObject = new ExpandoObject();
-                    newBrabenorObject.name = brabenorIdentifier.Name;
-                    newBrabenorObject.scheme = brabenorIdentifier.Scheme;
-                    newBrabenorObject.id = brabenorIdentifier.Id;
-                    brabenorObject = newBrabenorObject;
+                    brabenorObject = new ExpandoObject();
+                    brabenorObject.name = brabenorIdentifier.Name;
+                    brabenorObject.scheme = brabenorIdentifier.Scheme;
+                    brabenorObject.id = brabenorIdentifier.Id;
                 }
                 else
                 {
@@ -268,7 +267,7 @@ namespace Brabenor.Episerver.Integration.ContentProviders
         {
             var provider = "brabenor";
             var idFormat = "{0}/{1}";
-            var identifier = MappedIdentity.ConstructExternalIdentifier(provider, string.Format(string.Format(idFormat, brabenorAsset.scheme, brabenorAsset.id)));
+            var identifier = MappedIdentity.ConstructExternalIdentifier(provider, string.Format(idFormat, brabenorAsset.scheme, brabenorAsset.id));
             return identityMappingService.Get(identifier, create: true);
         }
 

@@ -53,7 +53,7 @@ namespace Brabenor.Episerver.Integration.Initializations
             {                
                 brabenorEntryPoint = contentRepository.GetDefault<BrabenorFolder>(ContentReference.RootPage);
                 brabenorEntryPoint.Name = "Brabenor Library";
-                ((brabenorEntryPoint as IRoutable)).RouteSegment = segmentName;
+                (brabenorEntryPoint as IRoutable).RouteSegment = segmentName;
                 // AccessLevel.NoAccess means the save requires no access rights, since there is no
                 // signed-in user during initialization.
                 contentRepository.Save(brabenorEntryPoint, EPiServer.DataAccess.SaveAction.Publish, AccessLevel.NoAccess);
@@ -85,8 +85,7 @@ namespace Brabenor.Episerver.Integration.Initializations
                                             s => brabenorEntryPoint.ContentLink);
 
 
-            var razorViewEngine = new BrabenorViewEngine();
-            ViewEngines.Engines.Add(razorViewEngine);
+            ViewEngines.Engines.Add(new BrabenorViewEngine());
         }
 
         private static string CmsHomePath

@@ -35,23 +35,22 @@ namespace Brabenor.Episerver.Integration.Repositories
         public object GetLibraryTree(string parentFolderId = null, int layer = 1) {
             string url = string.Empty;
             if (string.IsNullOrEmpty(parentFolderId)) {
-                url = string.Format($"{Settings.CurrentSettings.ApiUrl}tree?layer={layer}&sortBy=name&sortDirection=ascending");
+                url = $"{Settings.CurrentSettings.ApiUrl}tree?layer={layer}&sortBy=name&sortDirection=ascending";
             }
             else {
-                url = string.Format($"{Settings.CurrentSettings.ApiUrl}tree/{Escape(parentFolderId)}?layer={layer}&sortBy=name&sortDirection=ascending");
+                url = $"{Settings.CurrentSettings.ApiUrl}tree/{Escape(parentFolderId)}?layer={layer}&sortBy=name&sortDirection=ascending";
             }
             
             dynamic json = GetJson(url);
             if (json != null)
             {
-                dynamic folders = json.results;
-                return folders;
+                return json.results;
             }
             return JsonHelper.Decode("[]");
         }
 
         public object ListContent(string albumId) {
-            string url = string.Format($"{Settings.CurrentSettings.ApiUrl}album/{Escape(albumId)}");
+            string url = $"{Settings.CurrentSettings.ApiUrl}album/{Escape(albumId)}";
             dynamic json = GetJson(url);
             dynamic result;
             if (json != null && json.results != null) {
@@ -63,28 +62,27 @@ namespace Brabenor.Episerver.Integration.Repositories
             // The results are serialized and parsed again so that a JArray exists whatever dynamic
             // type came back. The JSONPath filter then keeps only elements whose approvalStatus is
             // exactly "Approved", so three items with one "Pending" yield two.
-            return JsonHelper.Decode(Newtonsoft.Json.JsonConvert.SerializeObject(((Newtonsoft.Json.Linq.JArray)Newtonsoft.Json.Linq.JArray.Parse(Newtonsoft.Json.JsonConvert.SerializeObject(result)))
-                .SelectTokens($"$.[?(@.approvalStatus=='Approved')]")));
+            return JsonHelper.Decode(Newtonsoft.Json.JsonConvert.SerializeObject(Newtonsoft.Json.Linq.JArray.Parse(Newtonsoft.Json.JsonConvert.SerializeObject(result))
+                .SelectTokens("$.[?(@.approvalStatus=='Approved')]")));
         }
 
         public object GetContent(string scheme, string contentId) {
             // The scheme becomes the first path segment, so scheme "image" and id "42" request
             // {ApiUrl}image/42. Escaping turns a slash inside an id into %2F instead of an extra
             // segment.
-            string url = string.Format($"{Settings.CurrentSettings.ApiUrl}{Escape(scheme)}/{Escape(contentId)}");
+            string url = $"{Settings.CurrentSettings.ApiUrl}{Escape(scheme)}/{Escape(contentId)}";
             return GetJson(url) ?? JsonHelper.Decode("{}");
         }
 
         public object GetFolderOrAlbum(string scheme, string id) {
-            string url = string.Empty;
-            url = string.Format($"{Settings.CurrentSettings.ApiUrl}info/{Escape(scheme)}/{Escape(id)}");
+            string url = $"{Settings.CurrentSettings.ApiUrl}info/{Escape(scheme)}/{Escape(id)}";
             return GetJson(url) ?? JsonHelper.Decode("{}");
         }
 
         public object Search(string keyword) {
             // The pipe-separated scheme list limits the search to these six asset types, and the
             // API is also asked for approved items only.
-            string url = string.Format($"{Settings.CurrentSettings.ApiUrl}search?sortBy=name&approval=approved&keyword={Escape(keyword)}&scheme=image|video|audio|document|presentation|other");
+            string url = $"{Settings.CurrentSettings.ApiUrl}search?sortBy=name&approval=approved&keyword={Escape(keyword)}&scheme=image|video|audio|document|presentation|other";
             dynamic json = GetJson(url);
             if (json != null && json.results != null)
             {
